@@ -1201,6 +1201,22 @@ namespace Cyraro.Ultrakill.CoinIdolIgnore
                     p.transform.position = new Vector3(snap.px, snap.py, snap.pz);
                     p.transform.rotation = Quaternion.Euler(snap.rx, snap.ry, snap.rz);
                 }
+
+            // 硬币：优先该序列号的兜底实例，其次场景原有硬币，最后兜底生成。
+            if (frame.coins != null)
+                for (int i = 0; i < frame.coins.Count; i++)
+                {
+                    EntSnap snap = frame.coins[i];
+                    Coin c;
+                    if (snap.seq >= 0 && _coinsBySeq.TryGetValue(snap.seq, out Coin c1) && c1 != null)
+                        c = c1;
+                    else
+                        c = snap.seq >= 0 && snap.seq < _coins.Count ? _coins[snap.seq] : null;
+                    if (c == null) c = TrySpawnCoinFallback(snap);
+                    if (c == null) continue;
+                    c.transform.position = new Vector3(snap.px, snap.py, snap.pz);
+                    c.transform.rotation = Quaternion.Euler(snap.rx, snap.ry, snap.rz);
+                }
         }
 
         // 复现当前帧的武器充能状态：切到录制的武器并写入充能。
