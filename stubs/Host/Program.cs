@@ -2,7 +2,7 @@
  * The host start, standing in for BepInEx and the game: it sets the config path, builds a small
  * level (player, camera, guns, style HUD, singletons, two enemies), loads every [BepInPlugin]
  * class of the plug-in assembly as BepInEx's chainloader does (a GameObject each, AddComponent,
- * so Awake runs), then runs frames at 60 per second of game time, one command a line from
+ * so Awake runs) and runs the first frame, then runs frames at 60 per second of game time, one command a line from
  * standard input:
  *   F5 / Mouse0 / …   press that key in the next frame      wait N      run N frames
  *   set GUID VALUE    change a config field (as the menu)     click GUID  press a config button
@@ -27,6 +27,7 @@ public static class Host
         Directory.CreateDirectory(Paths.ConfigPath);
         BuildLevel();
         var plugins = LoadPlugins(Assembly.Load("CoinIdolIgnore"));
+        PlayerLoop.Step(); // the game's first frame: the plug-in builds its config menu
         string line;
         while ((line = Console.ReadLine()) != null && Run(line.Trim())) { }
         foreach (var p in plugins) UnityEngine.Object.Destroy(p);
