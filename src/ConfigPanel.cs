@@ -215,7 +215,6 @@ namespace Cyraro.Ultrakill.CoinIdolIgnore
             if (_statusTimer >= 0.5f)
             {
                 _statusTimer = 0f;
-                SyncLabState();
                 RefreshStatusHeaders();
             }
         }
@@ -449,7 +448,7 @@ namespace Cyraro.Ultrakill.CoinIdolIgnore
                     if (!_knownFiles.Contains(f))
                     {
                         var ph = _knownFiles.IndexOf(EmptyPlaceholder);
-                        if (ph >= 0) { SafeRemove(ph); }
+                        if (ph >= 0) { SafeRemove(ph); _knownFiles.RemoveAt(ph); }
                         SafeAdd(f);
                         _knownFiles.Add(f);
                     }

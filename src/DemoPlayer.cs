@@ -270,10 +270,11 @@ namespace Cyraro.Ultrakill.CoinIdolIgnore
             {
                 // FindObjectsOfType returns only active objects. Any projectile not captured at
                 // Load (everything fired during playback) is destroyed, and the captured ones are
-                // kept.
+                // kept. Only after a session: an idle Stop (a failed Load, OnDestroy) leaves the
+                // game's projectiles alone. 仅在回放结束时清理，空闲时调用不动场景。
                 foreach (Projectile pp in Object.FindObjectsOfType<Projectile>())
                 {
-                    if (pp != null && !_initialProjs.Contains(pp))
+                    if (_state == State.Playing && pp != null && !_initialProjs.Contains(pp))
                         Object.Destroy(pp.gameObject);
                 }
             }

@@ -102,14 +102,15 @@ namespace Cyraro.Ultrakill.CoinIdolIgnore
             {
                 if (proj.sourceWeapon == null) return false;
                 // GunControl is found by name through reflection. A static property named Instance
-                // is preferred over a static field of that name.
+                // is preferred over a static field of that name; both may be declared on a base
+                // class (MonoSingleton<T>), hence FlattenHierarchy.
                 Type gcType = AccessTools.TypeByName("GunControl");
                 if (gcType == null) return false;
 
                 PropertyInfo instProp = gcType.GetProperty("Instance",
-                    BindingFlags.Public | BindingFlags.Static);
+                    BindingFlags.Public | BindingFlags.Static | BindingFlags.FlattenHierarchy);
                 FieldInfo instField = gcType.GetField("Instance",
-                    BindingFlags.Public | BindingFlags.Static);
+                    BindingFlags.Public | BindingFlags.Static | BindingFlags.FlattenHierarchy);
                 object gc = instProp != null ? instProp.GetValue(null) :
                     (object)instField != null ? instField.GetValue(null) : null;
                 if (gc == null) return false;
