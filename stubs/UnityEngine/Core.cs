@@ -46,8 +46,6 @@ namespace UnityEngine
             if (o is Component c) c.gameObject.RemoveComponent(c);
             o.MarkDestroyed();
         }
-        public static void Destroy(Object o, float delay) => Destroy(o);
-        public static void DestroyImmediate(Object o) => Destroy(o);
 
         internal void MarkDestroyed()
         {
@@ -83,7 +81,6 @@ namespace UnityEngine
             for (var t = comp.GetType(); t != null && t != typeof(Object); t = t.BaseType)
                 foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
-                    if (f.Name == "_gameObject" || f.Name == "_children") continue;
                     var v = f.GetValue(comp);
                     if (v is Object ov && map.TryGetValue(ov, out var nv)) f.SetValue(comp, nv);
                     else if (v is System.Collections.IList list && !(v is Array) && f.FieldType.IsGenericType)
@@ -104,10 +101,7 @@ namespace UnityEngine
             : o is GameObject g && g.activeInHierarchy && g.scene.IsValid();
     }
 
-    public class ScriptableObject : Object
-    {
-        public static T CreateInstance<T>() where T : ScriptableObject, new() => new T();
-    }
+    public class ScriptableObject : Object { }
 
     public sealed class GameObject : Object
     {
@@ -115,9 +109,7 @@ namespace UnityEngine
         internal Scene SceneOf;
         private bool _active = true;
         public string tag { get; set; } = "Untagged";
-        public int layer;
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name)
         {
             this.name = name;
@@ -183,7 +175,7 @@ namespace UnityEngine
 
         internal GameObject CloneTree(Transform parent, Dictionary<Object, Object> map)
         {
-            var g = new GameObject(name) { tag = tag, layer = layer, _active = _active };
+            var g = new GameObject(name) { tag = tag, _active = _active };
             map[this] = g;
             var t = g.transform;
             t.localPosition = transform.localPosition; t.localRotation = transform.localRotation; t.localScale = transform.localScale;
@@ -214,7 +206,6 @@ namespace UnityEngine
         internal void AttachTo(GameObject g) { _gameObject = g; name = g.name; }
         public GameObject gameObject => _gameObject;
         public Transform transform => _gameObject?.transform;
-        public string tag { get => _gameObject.tag; set => _gameObject.tag = value; }
         public bool CompareTag(string t) => _gameObject.CompareTag(t);
         public T GetComponent<T>() => _gameObject.GetComponent<T>();
         public Component GetComponent(Type t) => _gameObject.GetComponent(t);
@@ -229,7 +220,6 @@ namespace UnityEngine
     public class Behaviour : Component
     {
         public bool enabled { get; set; } = true;
-        public bool isActiveAndEnabled => enabled && gameObject.activeInHierarchy;
     }
 
     public class MonoBehaviour : Behaviour
@@ -252,8 +242,7 @@ namespace UnityEngine
         public Quaternion localRotation = Quaternion.identity;
         public Vector3 localScale = Vector3.one;
 
-        public Transform parent { get => _parent; set => SetParent(value, true); }
-        public int childCount => Children.Count;
+        public Transform parent => _parent;
         public Transform GetChild(int i) => Children[i];
 
         public void SetParent(Transform p, bool worldPositionStays = true)
@@ -275,7 +264,7 @@ namespace UnityEngine
             get => _parent == null ? localRotation : _parent.rotation * localRotation;
             set => localRotation = _parent == null ? value : Quaternion.Inverse(_parent.rotation) * value;
         }
-        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
+        public Vector3 eulerAngles => rotation.eulerAngles;
         public Vector3 forward => rotation * Vector3.forward;
     }
 
@@ -283,12 +272,6 @@ namespace UnityEngine
     {
         public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.Live.OfType<T>().ToArray();
         public static Object[] FindObjectsOfTypeAll(Type t) => Object.Live.Where(t.IsInstanceOfType).ToArray();
-    }
-
-    public static class Debug
-    {
-        public static void Log(object m) => Console.WriteLine(m);
-        public static void LogWarning(object m) => Console.WriteLine(m);
     }
 }
 

@@ -12,7 +12,6 @@ using Newtonsoft.Json;
 namespace UnityEngine
 {
     public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
     public enum TextureFormat { RGBA32 = 4 }
 
     public class Font : Object { }
@@ -31,19 +30,18 @@ namespace UnityEngine
         public FontStyle fontStyle;
         public bool wordWrap;
         public Font font;
-        public TextAnchor alignment;
         public GUIStyleState normal = new GUIStyleState();
         public RectOffset padding = new RectOffset(0, 0, 0, 0), margin = new RectOffset(0, 0, 0, 0), border = new RectOffset(0, 0, 0, 0);
         public GUIStyle() { }
         public GUIStyle(GUIStyle other)
         {
-            fontSize = other.fontSize; fontStyle = other.fontStyle; wordWrap = other.wordWrap; font = other.font; alignment = other.alignment;
+            fontSize = other.fontSize; fontStyle = other.fontStyle; wordWrap = other.wordWrap; font = other.font;
             normal = new GUIStyleState { textColor = other.normal.textColor, background = other.normal.background };
         }
         public static GUIStyle none => new GUIStyle();
     }
 
-    public class GUISkin { public GUIStyle label = new GUIStyle(), box = new GUIStyle(); }
+    public class GUISkin { public GUIStyle label = new GUIStyle(); }
 
     public class GUILayoutOption { }
 
@@ -62,8 +60,6 @@ namespace UnityEngine
 
         public static void Label(Rect position, string text) => Add(text);
         public static void Label(Rect position, string text, GUIStyle style) => Add(text);
-        public static void Box(Rect position, string text) => Add(text);
-        public static void Box(Rect position, string text, GUIStyle style) => Add(text);
     }
 
     public static class GUILayout
@@ -103,10 +99,7 @@ namespace UnityEngine
 
     public class Sprite : Object
     {
-        public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) =>
-            new Sprite { texture = texture, rect = rect };
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) => new Sprite();
     }
 
     public static class ImageConversion

@@ -18,9 +18,6 @@ namespace UnityEngine
         public static float deltaTime { get; internal set; } = 1f / 60f;
         public static float unscaledTime { get; internal set; }
         public static float unscaledDeltaTime { get; internal set; } = 1f / 60f;
-        public static float fixedDeltaTime { get; set; } = 1f / 60f;
-        public static float timeScale { get; set; } = 1f;
-        public static int frameCount { get; internal set; }
     }
 
     public static class Input
@@ -28,7 +25,6 @@ namespace UnityEngine
         internal static readonly HashSet<KeyCode> Down = new HashSet<KeyCode>();
         public static bool GetKeyDown(KeyCode key) => Down.Contains(key);
         public static bool GetKey(KeyCode key) => Down.Contains(key);
-        public static bool GetMouseButtonDown(int button) => Down.Contains(KeyCode.Mouse0 + button);
         public static float GetAxis(string axisName) => 0f;
     }
 
@@ -60,8 +56,8 @@ namespace UnityEngine
         private static void Frame()
         {
             float dt = 1f / 60f;
-            Time.unscaledDeltaTime = dt; Time.deltaTime = dt * Time.timeScale;
-            Time.unscaledTime += dt; Time.time += Time.deltaTime; Time.frameCount++;
+            Time.unscaledDeltaTime = Time.deltaTime = dt;
+            Time.unscaledTime += dt; Time.time += dt;
             Input.Down.Clear(); Input.Down.UnionWith(Queued); Queued.Clear();
             foreach (var mb in Running()) if (!mb.Started) { mb.Started = true; Call(mb, "Start"); }
             foreach (var name in new[] { "FixedUpdate", "Update", "LateUpdate" })

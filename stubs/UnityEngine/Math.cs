@@ -20,7 +20,6 @@ namespace UnityEngine
         public static Vector3 zero => new Vector3(0, 0, 0);
         public static Vector3 one => new Vector3(1, 1, 1);
         public static Vector3 up => new Vector3(0, 1, 0);
-        public static Vector3 down => new Vector3(0, -1, 0);
         public static Vector3 forward => new Vector3(0, 0, 1);
         public static Vector3 back => new Vector3(0, 0, -1);
         public static Vector3 left => new Vector3(-1, 0, 0);
@@ -74,7 +73,6 @@ namespace UnityEngine
         }
 
         public static Quaternion Euler(float x, float y, float z) => Axis(y, 1) * Axis(x, 0) * Axis(z, 2);
-        public static Quaternion Euler(Vector3 e) => Euler(e.x, e.y, e.z);
 
         public Vector3 eulerAngles
         {
@@ -124,8 +122,6 @@ namespace UnityEngine
         public static float Ceil(float v) => (float)Math.Ceiling(v);
         public static int FloorToInt(float v) => (int)Math.Floor(v);
         public static int RoundToInt(float v) => (int)Math.Round(v);
-        public static float Sqrt(float v) => (float)Math.Sqrt(v);
-        public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
     }
 
     public struct Matrix4x4
@@ -159,10 +155,6 @@ namespace UnityEngine
             Mathf.Clamp(p.x, min.x, max.x), Mathf.Clamp(p.y, min.y, max.y), Mathf.Clamp(p.z, min.z, max.z));
     }
 
-    public static class Random
-    {
-        private static readonly System.Random Rng = new System.Random();
-        public static float value => (float)Rng.NextDouble();
-        public static float Range(float min, float max) => min + (max - min) * value;
-    }
+    /// <summary>Named by DemoPlayer's `using Random = UnityEngine.Random;`; none of its members is called.</summary>
+    public static class Random { }
 }
