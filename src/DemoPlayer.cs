@@ -584,7 +584,7 @@ namespace Cyraro.Ultrakill.CoinIdolIgnore
             {
                 // Only the first candidate name that exists on the type receives the value. The
                 // loop breaks after it even if SetValue threw.
-                string[] cands = { "swingCharge", "chargeForce", "grenadeForce", "shootCharge", "pierceCharge", "pierceShotCharge", "coinCharge", "harpoonCharge", "heatCharge" };
+                string[] cands = WeaponChargeState.FloatNames;
                 foreach (string n in cands)
                 {
                     FieldInfo cf = t.GetField(n, BindingFlags.Public | BindingFlags.Instance | BindingFlags.NonPublic);

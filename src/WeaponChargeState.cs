@@ -19,7 +19,7 @@ namespace Cyraro.Ultrakill.CoinIdolIgnore
         private static readonly Dictionary<string, Type> Types = new Dictionary<string, Type>();
         private static readonly string[] Weapons = { "Revolver", "Shotgun", "Nailgun", "RocketLauncher", "Railcannon", "ShotgunHammer" };
         // 与 DemoPlayer.ApplyVariation 相同的浮点充能字段候选名。
-        private static readonly string[] FloatNames = { "swingCharge", "chargeForce", "grenadeForce", "shootCharge", "pierceCharge", "pierceShotCharge", "coinCharge", "harpoonCharge", "heatCharge" };
+        internal static readonly string[] FloatNames = { "swingCharge", "chargeForce", "grenadeForce", "shootCharge", "pierceCharge", "pierceShotCharge", "coinCharge", "harpoonCharge", "heatCharge" };
 
         /// <summary>按名称解析已加载类型（缓存），找不到为 null。</summary>
         internal static Type ResolveType(string name)
