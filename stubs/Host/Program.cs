@@ -25,6 +25,8 @@ public static class Host
     {
         Paths.ConfigPath = Path.GetFullPath(args.Length > 0 ? args[0] : Path.Combine("BepInEx", "config"));
         Directory.CreateDirectory(Paths.ConfigPath);
+        // the Explorer stand-in (explorer.exe beside the host) first on PATH, for the ledger's Open CSV
+        Environment.SetEnvironmentVariable("PATH", AppContext.BaseDirectory + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
         BuildLevel();
         var plugins = LoadPlugins(Assembly.Load("CoinIdolIgnore"));
         PlayerLoop.Step(); // the game's first frame: the plug-in builds its config menu
