@@ -573,26 +573,8 @@ namespace Cyraro.Ultrakill.CoinIdolIgnore
             try { vf?.SetValue(target, variation); } catch { }
             FieldInfo af = t.GetField("altVersion", BindingFlags.Public | BindingFlags.Instance | BindingFlags.NonPublic);
             try { af?.SetValue(target, alt); } catch { }
-            // A negative value means nothing was recorded, so 0 and positive values are written
-            // and -1 leaves the field untouched. The float charge follows the same rule.
-            if (chargeInt >= 0)
-            {
-                FieldInfo pc = t.GetField("primaryCharge", BindingFlags.Public | BindingFlags.Instance | BindingFlags.NonPublic);
-                try { pc?.SetValue(target, chargeInt); } catch { }
-            }
-            if (chargeFloat >= 0f)
-            {
-                // Only the first candidate name that exists on the type receives the value. The
-                // loop breaks after it even if SetValue threw.
-                string[] cands = WeaponChargeState.FloatNames;
-                foreach (string n in cands)
-                {
-                    FieldInfo cf = t.GetField(n, BindingFlags.Public | BindingFlags.Instance | BindingFlags.NonPublic);
-                    if (cf == null) continue;
-                    try { cf.SetValue(target, chargeFloat); } catch { }
-                    break;
-                }
-            }
+            // 充能：与逐帧复现共用 WeaponChargeState.Apply（-1 表示未录制，不写入）。
+            WeaponChargeState.Apply(target, new ChargeSnap { chargeInt = chargeInt, chargeFloat = chargeFloat });
         }
 
         /// <summary>

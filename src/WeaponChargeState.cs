@@ -1,8 +1,8 @@
 /*
  * Reads and writes a weapon's charge through reflection, for the recorder's per-frame charge
- * snapshot and the player's restore. The int charge is Revolver's primaryCharge; the float charge
- * is the first of the names DemoPlayer.ApplyVariation tries that the type has. Type names resolve
- * through AccessTools.TypeByName once and are cached, misses included.
+ * snapshot and the player's restore (per frame and before a replayed attack). The int charge is
+ * Revolver's primaryCharge; the float charge is the first of FloatNames that the type has. Type
+ * names resolve through AccessTools.TypeByName once and are cached, misses included.
  */
 using System;
 using System.Collections.Generic;
@@ -18,8 +18,8 @@ namespace Cyraro.Ultrakill.CoinIdolIgnore
         private const BindingFlags F = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance;
         private static readonly Dictionary<string, Type> Types = new Dictionary<string, Type>();
         private static readonly string[] Weapons = { "Revolver", "Shotgun", "Nailgun", "RocketLauncher", "Railcannon", "ShotgunHammer" };
-        // 与 DemoPlayer.ApplyVariation 相同的浮点充能字段候选名。
-        internal static readonly string[] FloatNames = { "swingCharge", "chargeForce", "grenadeForce", "shootCharge", "pierceCharge", "pierceShotCharge", "coinCharge", "harpoonCharge", "heatCharge" };
+        // 浮点充能字段候选名，按顺序取第一个存在的。
+        private static readonly string[] FloatNames = { "swingCharge", "chargeForce", "grenadeForce", "shootCharge", "pierceCharge", "pierceShotCharge", "coinCharge", "harpoonCharge", "heatCharge" };
 
         /// <summary>按名称解析已加载类型（缓存），找不到为 null。</summary>
         internal static Type ResolveType(string name)
@@ -52,7 +52,12 @@ namespace Cyraro.Ultrakill.CoinIdolIgnore
         }
 
         /// <summary>只写入录制到的值（&gt;= 0）。</summary>
-        internal static void Apply(Component comp, ChargeSnap snap)
+        /// <remarks>
+        /// A negative value means nothing was recorded, so 0 and positive values are written and -1
+        /// leaves the field untouched. Only the first float name that exists on the type receives
+        /// the value, even if SetValue throws. Used by the per-frame restore and by ApplyVariation.
+        /// </remarks>
+        internal static void Apply(object comp, ChargeSnap snap)
         {
             Type t = comp.GetType();
             if (snap.chargeInt >= 0)
