@@ -5,11 +5,13 @@
  * so Awake runs) and runs the first frame, then runs frames at 60 per second of game time, one command a line from
  * standard input:
  *   F5 / Mouse0 / …   press that key in the next frame      wait N      run N frames
+ *   mouse X Y         move the mouse by X, Y in the next frame
  *   set GUID VALUE    change a config field (as the menu)     click GUID  press a config button
  *   menu              print the config menu with its values   gui         print the text drawn in the last frame
  *   quit (or end of input) ends the run.
  */
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -51,6 +53,7 @@ public static class Host
         switch (parts[0])
         {
             case "quit": return false;
+            case "mouse": PlayerLoop.MoveMouse(Axis(parts, 1), Axis(parts, 2)); break;
             case "wait": PlayerLoop.Step(parts.Length > 1 && int.TryParse(parts[1], out int n) ? n : 1); break;
             case "menu": Console.Write(StandInMenu.Describe()); break;
             case "gui": foreach (var t in GUI.LastFrame) Console.WriteLine("gui> " + t); break;
@@ -63,6 +66,9 @@ public static class Host
         }
         return true;
     }
+
+    private static float Axis(string[] parts, int i) =>
+        parts.Length > i && float.TryParse(parts[i], NumberStyles.Float, CultureInfo.InvariantCulture, out float v) ? v : 0f;
 
     /// <summary>The game's part: a small level with the player, weapons, HUD and two enemies.</summary>
     public static void BuildLevel()

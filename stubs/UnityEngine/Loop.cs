@@ -1,7 +1,7 @@
 /*
  * Stand-in for Unity's game loop, clock and keyboard (UnityEngine.Time, Input, KeyCode).
  * PlayerLoop.Step runs one frame as the engine would: it advances Time by 1/60 s, makes the keys
- * pressed for this frame visible to Input, then calls Start (once), FixedUpdate, Update,
+ * pressed and the mouse moved for this frame visible to Input, then calls Start (once), FixedUpdate, Update,
  * LateUpdate and OnGUI on every enabled behaviour of an active object, and due Invoke calls.
  * The host program and the tests drive frames through it.
  */
@@ -25,7 +25,8 @@ namespace UnityEngine
         internal static readonly HashSet<KeyCode> Down = new HashSet<KeyCode>();
         public static bool GetKeyDown(KeyCode key) => Down.Contains(key);
         public static bool GetKey(KeyCode key) => Down.Contains(key);
-        public static float GetAxis(string axisName) => 0f;
+        internal static readonly Dictionary<string, float> Axes = new Dictionary<string, float>();
+        public static float GetAxis(string axisName) => Axes.TryGetValue(axisName, out float v) ? v : 0f;
     }
 
     public enum KeyCode
@@ -48,6 +49,11 @@ namespace UnityEngine
         /// <summary>Presses a key for the next frame (GetKeyDown and GetKey answer true during it).</summary>
         public static void Press(KeyCode key) => Queued.Add(key);
 
+        private static float _mouseX, _mouseY;
+
+        /// <summary>Moves the mouse in the next frame (GetAxis "Mouse X" and "Mouse Y" answer x and y during it).</summary>
+        public static void MoveMouse(float x, float y) { _mouseX += x; _mouseY += y; }
+
         public static void Step(int frames = 1)
         {
             for (int i = 0; i < frames; i++) Frame();
@@ -59,6 +65,7 @@ namespace UnityEngine
             Time.unscaledDeltaTime = Time.deltaTime = dt;
             Time.unscaledTime += dt; Time.time += dt;
             Input.Down.Clear(); Input.Down.UnionWith(Queued); Queued.Clear();
+            Input.Axes["Mouse X"] = _mouseX; Input.Axes["Mouse Y"] = _mouseY; _mouseX = _mouseY = 0f;
             foreach (var mb in Running()) if (!mb.Started) { mb.Started = true; Call(mb, "Start"); }
             foreach (var name in new[] { "FixedUpdate", "Update", "LateUpdate" })
                 foreach (var mb in Running()) Call(mb, name);
