@@ -1469,9 +1469,10 @@ namespace Cyraro.Ultrakill.CoinIdolIgnore
                 _flyInit = true;
             }
             float mx = Input.GetAxis("Mouse X"), my = Input.GetAxis("Mouse Y");
-            // Mouse input is applied in the camera's local frame, with pitch from Mouse Y and yaw
-            // from Mouse X, each multiplied by 2, and it accumulates in _flyRot across frames.
-            _flyRot *= Quaternion.Euler(my * 2f, mx * 2f, 0f);
+            // Mouse input, each axis multiplied by 2, accumulates in _flyRot across frames: yaw from
+            // Mouse X about the world's up axis, pitch from Mouse Y about the camera's own right
+            // axis (mouse up looks up), so no roll builds up.
+            _flyRot = Quaternion.Euler(0f, mx * 2f, 0f) * _flyRot * Quaternion.Euler(-my * 2f, 0f, 0f);
             float speed = 10f;
             if (Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift)) speed *= 5f;
             Vector3 move = Vector3.zero;

@@ -187,6 +187,18 @@ public class DemoTests
                 Assert.Empty(Spawned());
                 Assert.Contains("REPLAY", string.Join("\n", GUI.LastFrame));
 
+                // free-fly camera (F9): the mouse moved up looks up, moved sideways turns about the
+                // world's up axis with no roll; F9 again goes back to the track
+                var cam = Camera.main.transform;
+                PlayerLoop.Press(KeyCode.F9);
+                PlayerLoop.MoveMouse(0f, 10f);
+                PlayerLoop.Step();
+                Assert.True(cam.forward.y > 0.3f);
+                PlayerLoop.MoveMouse(20f, 0f);
+                PlayerLoop.Step();
+                Assert.Equal(0f, (cam.rotation * Vector3.right).y, 3);
+                PlayerLoop.Press(KeyCode.F9);
+
                 // finished: the last frame's poses stay, the spawned coin and the shot are gone,
                 // waves spawn again
                 PlayerLoop.Step(40);
