@@ -1153,7 +1153,7 @@ namespace Cyraro.Ultrakill.CoinIdolIgnore
                     if (e == null || !EnemyTypeMatches(e, snap.type))
                     {
                         EnemyIdentifier fb = TrySpawnEnemyFallback(snap);
-                        if (fb != null) e = fb;
+                        e = fb;
                     }
                     if (e == null) continue;
                     // A dead snapshot is skipped after resolution, so the enemy keeps its last

@@ -65,12 +65,12 @@ namespace Cyraro.Ultrakill.CoinIdolIgnore
             // corner: 0=TL 1=TR 2=BL 3=BR
             bool right = LabState.HudCorner == 1 || LabState.HudCorner == 3;
             bool bottom = LabState.HudCorner >= 2;
-            // Positions are in scaled space, so the screen width is divided by the scale before
-            // subtracting the panel width and the 18-pixel margin.
+            // Positions are in scaled space, so the screen width and height are divided by the scale
+            // before subtracting the panel size and the 18-pixel margin.
             float x = right ? Screen.width / scale - Width - 18f : 18f;
             // _cachedHeight is the previous frame's measured height, because the current one is
             // known only after drawing; the first frames use 150.
-            float y = bottom ? 1080f - _cachedHeight - 18f : 18f;
+            float y = bottom ? Screen.height / scale - _cachedHeight - 18f : 18f;
 
             GUILayout.BeginArea(new Rect(x, y, Width, 900f));
             GUILayout.BeginVertical(GUIStyle.none);

@@ -179,9 +179,13 @@ internal static class StyleLedger
 
     internal static void Flush()
     {
-        if (_csv == null) return;
+        if (_csv == null || _csvFailed) return;
         try { if (Buf.Length > 0) { _csv.Write(Buf.ToString()); Buf.Length = 0; } _csv.Flush(); }
-        catch { }
+        catch (Exception ex)
+        {
+            _csvFailed = true;
+            CoinIdolIgnorePlugin.Log?.LogWarning("[ledger] CSV 写入失败，已停止记录: " + ex.Message);
+        }
     }
 
     internal static void ClearRecent() { Recent.Clear(); LastLine = "已清空显示 / cleared"; }
