@@ -1,8 +1,8 @@
 /*
  * Stand-in for Unity's game loop, clock and keyboard (UnityEngine.Time, Input, KeyCode).
  * PlayerLoop.Step runs one frame as the engine would: it advances Time by 1/60 s, makes the keys
- * pressed and the mouse moved for this frame visible to Input, then calls Start (once), FixedUpdate, Update,
- * LateUpdate and OnGUI on every enabled behaviour of an active object, and due Invoke calls.
+ * pressed and the mouse moved for this frame visible to Input, then calls Start (once), FixedUpdate,
+ * Update, LateUpdate and OnGUI on every enabled behaviour of an active object, and due Invoke calls.
  * The host program and the tests drive frames through it.
  */
 using System;
