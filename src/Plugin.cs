@@ -83,7 +83,7 @@ namespace Cyraro.Ultrakill.CoinIdolIgnore
             // A single Harmony instance applies every patch in this method.
             var harmony = new Harmony(GUID);
 
-            // 1) 硬币：目标谓词前缀，命中时返回 false
+            // 硬币：目标谓词前缀，命中时返回 false
             try
             {
                 // The type is resolved by name at runtime, so a missing class yields null and a
@@ -111,7 +111,7 @@ namespace Cyraro.Ultrakill.CoinIdolIgnore
             }
             catch (Exception e) { Log.LogWarning("[coin-idol] 硬币谓词补丁挂载失败: " + e.Message); }
 
-            // 2) 磁吸锯片：Punch.ActiveFrame 内 IL 挂三守卫：迎面 / 磁吸 / 收尾门
+            // 磁吸锯片：Punch.ActiveFrame 内 IL 挂三守卫：迎面 / 磁吸 / 收尾门
             try
             {
                 var punchType = AccessTools.TypeByName("Punch");
@@ -133,7 +133,7 @@ namespace Cyraro.Ultrakill.CoinIdolIgnore
             }
             catch (Exception e) { Log.LogWarning("[coin-idol] 锯片 Transpiler 挂载失败: " + e.Message); }
 
-            // 3) 己方霰弹：TryParryProjectile 与 ParryProjectile 两处前缀
+            // 己方霰弹：TryParryProjectile 与 ParryProjectile 两处前缀
             try
             {
                 // Punch is resolved again so this block does not depend on the sawblade block
@@ -187,7 +187,7 @@ namespace Cyraro.Ultrakill.CoinIdolIgnore
             }
             catch (Exception e) { Log.LogWarning("[coin-idol] 美德高度保持挂载失败: " + e.Message); }
 
-            // 4) 实验室：风格加分账本
+            // 实验室：风格加分账本
             try
             {
                 // AccessTools.Method returns null when the method is absent, and that case is
@@ -484,7 +484,7 @@ namespace Cyraro.Ultrakill.CoinIdolIgnore
             bool seg1Guarded = false;
             bool finalGuarded = false;
 
-            // —— ① + ②：只看紧跟 brfalse 的判定点 ——
+            // —— 迎面段 + 磁吸段：只看紧跟 brfalse 的判定点 ——
             for (int i = 0; i < code.Count - 1; i++)
             {
                 var next = code[i + 1];
@@ -521,7 +521,7 @@ namespace Cyraro.Ultrakill.CoinIdolIgnore
                 }
             }
 
-            // —— ③：收尾门，只在其后出现 specialHit 时才改 ——
+            // —— 收尾门：只在其后出现 specialHit 时才改 ——
             for (int i = 0; i < code.Count - 1; i++)
             {
                 var cur = code[i];

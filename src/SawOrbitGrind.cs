@@ -14,7 +14,7 @@ using UnityEngine;
 namespace Cyraro.Ultrakill.CoinIdolIgnore;
 
 /// <summary>
-/// Phase 4 · SawOrbitGrind —— 绕磁铁的锯片对宿主敌人分段结算伤害。
+/// 绕磁铁的锯片对宿主敌人分段结算伤害。
 /// 每次 <c>Magnet</c> 跑完之后扫一遍它的 <c>sawblades</c>，找到磁铁附近的敌人作为宿主，
 /// 每次咬合按 clamp(multiHitAmount, 1, 3) 与剩余额度取小分成若干段，每段扣 1 点 <c>hitAmount</c>；
 /// 首段立即结算，其余按 <see cref="MultiHitInterval"/> 的节拍补发。额度用完时可按设置让锯片碎裂。

@@ -16,7 +16,7 @@ using UnityEngine.SceneManagement;
 
 namespace Cyraro.Ultrakill.CoinIdolIgnore;
 
-/// <summary>Phase 5 · StyleLedger：记下每次风格加分（点数、名称、档位、计量条），可选追加写入 CSV。</summary>
+/// <summary>记下每次风格加分（点数、名称、档位、计量条），可选追加写入 CSV。</summary>
 internal static class StyleLedger
 {
     /// <summary>
