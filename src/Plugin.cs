@@ -97,12 +97,12 @@ namespace Cyraro.Ultrakill.CoinIdolIgnore
                 {
                     // The prefix is looked up once and reused for each predicate name in
                     // PredicateNames.
-                    var prefix = typeof(IdolIgnorePatch).GetMethod("Prefix", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static);
+                    var prefix = typeof(IdolIgnorePatch).GetMethod("Prefix", BindingFlags.Public | BindingFlags.Static);
                     foreach (var name in PredicateNames)
                     {
                         // The predicates are non-public instance methods; a name that is absent is
                         // skipped, so zero, one or both can end up patched.
-                        var m = coinType.GetMethod(name, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+                        var m = coinType.GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic);
                         if (m == null) { Log.LogWarning($"[coin-idol] 未找到谓词方法 {name}，已跳过。"); continue; }
                         harmony.Patch(m, prefix: new HarmonyMethod(prefix));
                         Log.LogInfo($"[coin-idol] 已接管硬币目标谓词 {name}。");
@@ -124,7 +124,7 @@ namespace Cyraro.Ultrakill.CoinIdolIgnore
                 }
                 else
                 {
-                    var transpiler = typeof(MagnetSawbladeTranspiler).GetMethod("Transpile", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static);
+                    var transpiler = typeof(MagnetSawbladeTranspiler).GetMethod("Transpile", BindingFlags.Public | BindingFlags.Static);
                     // The transpiler rewrites ActiveFrame's IL once, here; afterwards the injected
                     // calls check DisableMagnetSawbladePunch at run time.
                     harmony.Patch(activeFrame, transpiler: new HarmonyMethod(transpiler));
@@ -138,23 +138,23 @@ namespace Cyraro.Ultrakill.CoinIdolIgnore
             {
                 // Punch is resolved again so this block does not depend on the sawblade block
                 // having succeeded.
-                var punchType2 = AccessTools.TypeByName("Punch");
-                var tryParry = punchType2 == null ? null : AccessTools.Method(punchType2, "TryParryProjectile");
+                var punchType = AccessTools.TypeByName("Punch");
+                var tryParry = punchType == null ? null : AccessTools.Method(punchType, "TryParryProjectile");
                 // The two shell prefixes are installed independently; if one method is missing,
                 // the other is still patched.
                 if (tryParry != null)
                 {
-                    var shellPrefix = typeof(ShotgunShellPatch).GetMethod("TryParryPrefix", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static);
+                    var shellPrefix = typeof(ShotgunShellPatch).GetMethod("TryParryPrefix", BindingFlags.Public | BindingFlags.Static);
                     harmony.Patch(tryParry, prefix: new HarmonyMethod(shellPrefix));
                     Log.LogInfo("[coin-idol] 已挂接己方霰弹 TryParryProjectile 前缀。");
                 }
                 else { Log.LogWarning("[coin-idol] 未找到 Punch.TryParryProjectile。"); }
 
-                var parry = punchType2 == null ? null : AccessTools.Method(punchType2, "ParryProjectile");
+                var parry = punchType == null ? null : AccessTools.Method(punchType, "ParryProjectile");
                 if (parry != null)
                 {
-                    var prefix2 = typeof(ShotgunShellPatch).GetMethod("Prefix", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static);
-                    harmony.Patch(parry, prefix: new HarmonyMethod(prefix2));
+                    var parryPrefix = typeof(ShotgunShellPatch).GetMethod("Prefix", BindingFlags.Public | BindingFlags.Static);
+                    harmony.Patch(parry, prefix: new HarmonyMethod(parryPrefix));
                     Log.LogInfo("[coin-idol] 已挂接己方霰弹 ParryProjectile 兜底前缀。");
                 }
                 else { Log.LogWarning("[coin-idol] 未找到 Punch.ParryProjectile，霰弹弹丸禁用不生效。"); }
@@ -179,8 +179,8 @@ namespace Cyraro.Ultrakill.CoinIdolIgnore
                     new[] { typeof(Vector3), typeof(float), typeof(GameObject), typeof(bool) });
                 if (getHurt != null)
                 {
-                    var hPrefix = typeof(VirtueHeightPatch).GetMethod("Prefix", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static);
-                    harmony.Patch(getHurt, prefix: new HarmonyMethod(hPrefix));
+                    var heightPrefix = typeof(VirtueHeightPatch).GetMethod("Prefix", BindingFlags.Public | BindingFlags.Static);
+                    harmony.Patch(getHurt, prefix: new HarmonyMethod(heightPrefix));
                     Log.LogInfo("[coin-idol] 已挂接美德高度保持补丁。");
                 }
                 else { Log.LogWarning("[coin-idol] 未找到 Drone.GetHurt，美德高度保持不生效。"); }
@@ -458,7 +458,7 @@ namespace Cyraro.Ultrakill.CoinIdolIgnore
 
     /// <summary>
     /// Punch.ActiveFrame 的 IL 改写，挂三处守卫：
-    ///   • 迎面段：ldfld Nail.sawblade 紧跟 brfalse 处换成 Segment1(nail)
+    ///   • 迎面段：ldfld Nail.sawblade 紧跟 brfalse 处换成 HeadOn(nail)
     ///   • 磁吸段：TryGetComponent&lt;Nail&gt; 的 bool 返回值紧跟 brfalse 处插入 Guard
     ///   • 收尾门：本地变量 23 紧跟 brfalse、且其后不远处引用 specialHit 时插入 FinalGate
     /// </summary>
@@ -477,11 +477,11 @@ namespace Cyraro.Ultrakill.CoinIdolIgnore
 
             // —— 反射目标 ——
             var guard = AccessTools.Method(typeof(SawbladeGuard), nameof(SawbladeGuard.Guard));
-            var seg1 = AccessTools.Method(typeof(SawbladeGuard), nameof(SawbladeGuard.Segment1));
+            var headOn = AccessTools.Method(typeof(SawbladeGuard), nameof(SawbladeGuard.HeadOn));
             var finalGate = AccessTools.Method(typeof(SawbladeGuard), nameof(SawbladeGuard.FinalGate));
 
-            bool hitSegGuarded = false;
-            bool seg1Guarded = false;
+            bool magnetGuarded = false;
+            bool headOnGuarded = false;
             bool finalGuarded = false;
 
             // —— 迎面段 + 磁吸段：只看紧跟 brfalse 的判定点 ——
@@ -497,15 +497,15 @@ namespace Cyraro.Ultrakill.CoinIdolIgnore
                     continue;
                 }
 
-                // 迎面段：把 ldfld Nail.sawblade 换成 Segment1(nail)。
+                // 迎面段：把 ldfld Nail.sawblade 换成 HeadOn(nail)。
                 if (IsLdfldSawblade(code[i]))
                 {
                     // The existing instruction is mutated in place, so any labels or exception
                     // blocks attached to it are kept. ldfld pops a Nail and pushes a bool, and
-                    // Segment1(Nail) does the same.
+                    // HeadOn(Nail) does the same.
                     code[i].opcode = OpCodes.Call;
-                    code[i].operand = seg1;
-                    seg1Guarded = true;
+                    code[i].operand = headOn;
+                    headOnGuarded = true;
                     continue;
                 }
 
@@ -516,7 +516,7 @@ namespace Cyraro.Ultrakill.CoinIdolIgnore
                     // rather than a Callvirt, followed by the branch. It matches neither test, so
                     // it is not wrapped a second time.
                     code.Insert(i + 1, new CodeInstruction(OpCodes.Call, guard)); // bool → bool，栈不变
-                    hitSegGuarded = true;
+                    magnetGuarded = true;
                     continue;
                 }
             }
@@ -535,16 +535,16 @@ namespace Cyraro.Ultrakill.CoinIdolIgnore
                 var next = code[i + 1];
                 if (next.opcode != OpCodes.Brfalse && next.opcode != OpCodes.Brfalse_S) continue;
 
-                bool hasSpecialHitDefault = false;
+                bool hasSpecialHit = false;
                 // The window runs from i+2 up to i+13. An operand counts as a match if its field
                 // name, method name or ToString text contains "specialHit".
-                for (int k = i + 2; k < System.Math.Min(code.Count, i + 14); k++)
+                for (int k = i + 2; k < Math.Min(code.Count, i + 14); k++)
                 {
-                    var opk = code[k].operand as FieldInfo;
-                    var name = opk != null ? opk.Name : ((code[k].operand as MethodInfo)?.Name ?? $"{code[k].operand}");
-                    if (name.Contains("specialHit")) { hasSpecialHitDefault = true; break; }
+                    var field = code[k].operand as FieldInfo;
+                    var name = field != null ? field.Name : ((code[k].operand as MethodInfo)?.Name ?? $"{code[k].operand}");
+                    if (name.Contains("specialHit")) { hasSpecialHit = true; break; }
                 }
-                if (!hasSpecialHitDefault) continue;
+                if (!hasSpecialHit) continue;
 
                 // Inserted between the load and the branch, so the branch now tests FinalGate's
                 // result. The inserted call's operand is a MethodInfo, so it gives index -1 on the
@@ -556,7 +556,7 @@ namespace Cyraro.Ultrakill.CoinIdolIgnore
             // A false value means that pattern was not found, and that branch of ActiveFrame keeps
             // its original behaviour.
             CoinIdolIgnorePlugin.Log?.LogInfo(
-                $"[coin-idol] 锯片弹射拦截点已注入: 迎面段={seg1Guarded}, 磁吸段={hitSegGuarded}, 收尾门={finalGuarded}。");
+                $"[coin-idol] 锯片弹射拦截点已注入: 迎面段={headOnGuarded}, 磁吸段={magnetGuarded}, 收尾门={finalGuarded}。");
 
             return code;
         }
@@ -581,7 +581,7 @@ namespace Cyraro.Ultrakill.CoinIdolIgnore
 
             var m = ins.operand as MethodInfo;
             if (m == null) return false;
-            if (!m.Name.StartsWith("TryGetComponent", System.StringComparison.Ordinal)) return false;
+            if (!m.Name.StartsWith("TryGetComponent", StringComparison.Ordinal)) return false;
 
             var g = m.GetGenericArguments();
             return g.Length == 1 && g[0].Name == "Nail";
@@ -627,7 +627,7 @@ namespace Cyraro.Ultrakill.CoinIdolIgnore
         /// would have thrown a NullReferenceException. A sawblade nail reads as false while the
         /// switch is on.
         /// </summary>
-        public static bool Segment1(Nail nail)
+        public static bool HeadOn(Nail nail)
         {
             if (nail == null) return false;
             return nail.sawblade && !CoinIdolIgnorePlugin.DisableMagnetSawbladePunch;

@@ -118,7 +118,7 @@ public class CombatTests
 
         var calls = MagnetSawbladeTranspiler.Transpile(code).Select(c => (c.operand as MethodInfo)?.Name).ToList();
 
-        Assert.Equal(new[] { "Segment1", null, "TryGetComponent", "Guard", null, null, "FinalGate", null }, calls.Take(8));
+        Assert.Equal(new[] { "HeadOn", null, "TryGetComponent", "Guard", null, null, "FinalGate", null }, calls.Take(8));
         Assert.Equal(1, calls.Count(n => n == "FinalGate")); // the second load of local 23 stays as it was
     }
 
