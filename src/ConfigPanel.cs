@@ -7,7 +7,6 @@ using PluginConfig.API;
 using PluginConfig.API.Decorators;
 using PluginConfig.API.Fields;
 using PluginConfig.API.Functionals;
-using Cyraro.Ultrakill.CoinIdolIgnore;
 namespace Cyraro.Ultrakill.CoinIdolIgnore
 {
     internal sealed class ConfigPanel
@@ -76,14 +75,14 @@ namespace Cyraro.Ultrakill.CoinIdolIgnore
                 if (_fStatsOn != null) { LabState.StatsOn = _fStatsOn.value; }
                 if (_fDpsWin != null) { LabState.DpsWindow = Mathf.Clamp(_fDpsWin.value, 1, 10); }
                 if (_fDash != null) { LabState.Dash = _fDash.value; }
-                if (_fDashN != null) { LabState.DashStamina = Mathf.Clamp(_fDashN.value, 100, 300); }
+                if (_fDashStamina != null) { LabState.DashStamina = Mathf.Clamp(_fDashStamina.value, 100, 300); }
                 if (_fAntiHp != null) { LabState.NoAntiHp = _fAntiHp.value; }
                 if (_fPunch != null) { LabState.Punch = _fPunch.value; }
                 if (_fSpeed != null) { LabState.SpeedPct = Mathf.Clamp(_fSpeed.value, 100, 200); }
                 if (_fJump != null) { LabState.JumpPct = Mathf.Clamp(_fJump.value, 100, 200); }
                 if (_fJumpBuf != null) { LabState.JumpBufferMs = Mathf.Clamp(_fJumpBuf.value, 0, 300); }
                 if (_fDashBuf != null) { LabState.DashBufferMs = Mathf.Clamp(_fDashBuf.value, 0, 300); }
-                if (_fGrind != null) { LabState.RestartInGrind = _fGrind.value; }
+                if (_fRestartInGrind != null) { LabState.RestartInGrind = _fRestartInGrind.value; }
                 if (_fSawGrind != null) { LabState.SawGrindOn = _fSawGrind.value; }
                 if (_fSawPct != null) { LabState.SawGrindPct = Mathf.Clamp(_fSawPct.value, 10, 400); }
                 if (_fSawBreak != null) { LabState.SawGrindShatter = _fSawBreak.value; }
@@ -125,7 +124,7 @@ namespace Cyraro.Ultrakill.CoinIdolIgnore
 
         private IntField _fDpsWin;
 
-        private IntField _fDashN;
+        private IntField _fDashStamina;
 
         private IntField _fSpeed;
 
@@ -145,7 +144,7 @@ namespace Cyraro.Ultrakill.CoinIdolIgnore
 
         private IntField _fDashBuf;
 
-        private BoolField _fGrind;
+        private BoolField _fRestartInGrind;
 
         private KeyCodeField _keyRestartLv;
 
@@ -223,7 +222,7 @@ namespace Cyraro.Ultrakill.CoinIdolIgnore
             if (_attempts++ > 30) { return; }
             try
             {
-                _config = PluginConfigurator.Create("实用机制修改（双语）", "cyraro.ultrakill.coinidolignore");
+                _config = PluginConfigurator.Create(CoinIdolIgnorePlugin.PluginName, CoinIdolIgnorePlugin.GUID);
                 var iconConfig = IconLoader.Load("icons.utility.png");
                 if (iconConfig != null) { _config.image = iconConfig; }
                 var page = _config.rootPanel;
@@ -232,42 +231,35 @@ namespace Cyraro.Ultrakill.CoinIdolIgnore
                 new ConfigHeader(pageCore, "锯片环绕切割 / Sawblade orbit grind", 16);
                 new ConfigHeader(pageCore, "磁铁插在敌人身上时，锯片会绕着它画圈，看着像土星环——原版这圈不掉血。开启后，环上的锯片会持续切割被这块磁铁标记的敌人，伤害、火花、血花与风格分全部走原版。/ A sawblade caught by a magnet stuck in an enemy orbits it like a Saturn ring; in vanilla that ring deals no damage at all. With this on, the ring keeps grinding the marked enemy with vanilla damage, sparks, blood and style.", 13);
 
-                var gst = new BoolField(pageCore, "启用环绕切割 / Enable orbit grind", "cfg_mech_sawgrind", LabState.SawGrindOn);
-                gst.postValueChangeEvent += v => { LabState.SawGrindOn = v; };
-                _fSawGrind = gst;
+                _fSawGrind = new BoolField(pageCore, "启用环绕切割 / Enable orbit grind", "cfg_mech_sawgrind", LabState.SawGrindOn);
+                _fSawGrind.postValueChangeEvent += v => { LabState.SawGrindOn = v; };
 
-                var gsp = new IntField(pageCore, "咬合伤害 % / Grind damage", "cfg_mech_sawgrind_pct", LabState.SawGrindPct, 10, 400, true);
-                gsp.postValueChangeEvent += v => { LabState.SawGrindPct = Mathf.Clamp(v, 10, 400); };
-                _fSawPct = gsp;
+                _fSawPct = new IntField(pageCore, "咬合伤害 % / Grind damage", "cfg_mech_sawgrind_pct", LabState.SawGrindPct, 10, 400, true);
+                _fSawPct.postValueChangeEvent += v => { LabState.SawGrindPct = Mathf.Clamp(v, 10, 400); };
 
                 new ConfigHeader(pageCore, "咬合额度：跟随刀片本身（过热锯片 21 段 = 21 点）/ budget follows the blade (21 segments = 21 dmg)", 12);
 
-                var gsb = new BoolField(pageCore, "咬满后刀片碎裂 / Shatter when spent", "cfg_mech_sawgrind_break", LabState.SawGrindShatter);
-                gsb.postValueChangeEvent += v => { LabState.SawGrindShatter = v; };
-                _fSawBreak = gsb;
+                _fSawBreak = new BoolField(pageCore, "咬满后刀片碎裂 / Shatter when spent", "cfg_mech_sawgrind_break", LabState.SawGrindShatter);
+                _fSawBreak.postValueChangeEvent += v => { LabState.SawGrindShatter = v; };
 
-                var gszap = new BoolField(pageCore, "导电加速 / Zapper charge", "cfg_mech_sawgrind_zap", LabState.SawGrindZap);
-                gszap.postValueChangeEvent += v => { LabState.SawGrindZap = v; };
-                _fSawZap = gszap;
+                _fSawZap = new BoolField(pageCore, "导电加速 / Zapper charge", "cfg_mech_sawgrind_zap", LabState.SawGrindZap);
+                _fSawZap.postValueChangeEvent += v => { LabState.SawGrindZap = v; };
 
-                var gszp = new IntField(pageCore, "导电强度 0–300%（100=原版 0.5）/ Zapper boost", "cfg_mech_sawgrind_zap_pct", LabState.SawGrindZapPct, 0, 300, true);
-                gszp.postValueChangeEvent += v => { LabState.SawGrindZapPct = Mathf.Clamp(v, 0, 300); };
-                _fSawZapPct = gszp;
+                _fSawZapPct = new IntField(pageCore, "导电强度 0–300%（100=原版 0.5）/ Zapper boost", "cfg_mech_sawgrind_zap_pct", LabState.SawGrindZapPct, 0, 300, true);
+                _fSawZapPct.postValueChangeEvent += v => { LabState.SawGrindZapPct = Mathf.Clamp(v, 0, 300); };
 
-                var gsm = new BoolField(pageCore, "过热锯片按多段判定补导电 / Multi-hit sawblade", "cfg_mech_sawgrind_zap_multi", LabState.SawGrindZapMulti);
-                gsm.postValueChangeEvent += v => { LabState.SawGrindZapMulti = v; };
-                _fSawZapMulti = gsm;
+                _fSawZapMulti = new BoolField(pageCore, "过热锯片按多段判定补导电 / Multi-hit sawblade", "cfg_mech_sawgrind_zap_multi", LabState.SawGrindZapMulti);
+                _fSawZapMulti.postValueChangeEvent += v => { LabState.SawGrindZapMulti = v; };
 
-                var gra = new ButtonField(pageCore, "重置咬合计数 / Reset bites", "cfg_mech_sawgrind_reset");
-                gra.onClick += SawOrbitGrind.ResetBites;
+                var btnResetBites = new ButtonField(pageCore, "重置咬合计数 / Reset bites", "cfg_mech_sawgrind_reset");
+                btnResetBites.onClick += SawOrbitGrind.ResetBites;
                 _sawStatus = new ConfigHeader(pageCore, SawOrbitGrind.StatusLine(), 14);
 
                 new ConfigHeader(pageCore, "气锤过载 / Jackhammer overheat", 16);
                 new ConfigHeader(pageCore, "红档（高温）命中后，原版会把气锤锁进 7 秒过载：马达停转、锤子挥不动、面板进度条回充。开启后这段过载直接清零，挥完就能重新蓄力。不改伤害 / A red-tier (fully heated) hammer hit puts the Jackhammer into a 7 s overheat in vanilla: the motor stops, the hammer cannot swing and the meter recharges slowly. With this on that lockout is cleared instantly so you can wind up again right away. Damage is untouched.", 13);
 
-                var mhn = new BoolField(pageCore, "气锤无过载冷却 / No jackhammer overheat", "cfg_mech_hammer_noheat", LabState.HammerNoHeat);
-                mhn.postValueChangeEvent += v => { LabState.HammerNoHeat = v; };
-                _fHammerNoHeat = mhn;
+                _fHammerNoHeat = new BoolField(pageCore, "气锤无过载冷却 / No jackhammer overheat", "cfg_mech_hammer_noheat", LabState.HammerNoHeat);
+                _fHammerNoHeat.postValueChangeEvent += v => { LabState.HammerNoHeat = v; };
 
                 new ConfigHeader(pageCore, "硬币与偶像 / Coins & Idols", 18);
                 _enabled = new BoolField(pageCore, "硬币忽略偶像及其无敌怪 / Coins ignore Idols", "cfg_enabled", CoinIdolIgnorePlugin.Enabled);
@@ -283,72 +275,71 @@ namespace Cyraro.Ultrakill.CoinIdolIgnore
 
                 PluginConfig.API.ConfigPanel pageLedger = new PluginConfig.API.ConfigPanel(page, "风格账本 / Style Ledger", "page_ledger");
                 new ConfigHeader(pageLedger, "每次加分都记一笔：动作名、分值、当前档位、离下一档还差多少 / Every style point event is logged", 18);
-                var lled = new BoolField(pageLedger, "记录加分到 CSV / Log points to CSV", "cfg_ledger_log", LabState.LedgerLog);
-                lled.postValueChangeEvent += v => { LabState.LedgerLog = v; };
-                var lhud = new BoolField(pageLedger, "屏幕面板 / On-screen panel", "cfg_ledger_hud", LabState.HudOn);
-                lhud.postValueChangeEvent += v => { LabState.HudOn = v; };
-                var lcor = new IntField(pageLedger, "面板位置 0左上 1右上 2左下 3右下 / Corner", "cfg_ledger_corner", LabState.HudCorner, 0, 3, true);
-                lcor.postValueChangeEvent += v => { LabState.HudCorner = Mathf.Clamp(v, 0, 3); };
-                var lopen = new ButtonField(pageLedger, "打开账本文件 / Open CSV", "cfg_ledger_open");
-                lopen.onClick += () => {
+                _fLedgerLog = new BoolField(pageLedger, "记录加分到 CSV / Log points to CSV", "cfg_ledger_log", LabState.LedgerLog);
+                _fLedgerLog.postValueChangeEvent += v => { LabState.LedgerLog = v; };
+                _fHudOn = new BoolField(pageLedger, "屏幕面板 / On-screen panel", "cfg_ledger_hud", LabState.HudOn);
+                _fHudOn.postValueChangeEvent += v => { LabState.HudOn = v; };
+                _fCorner = new IntField(pageLedger, "面板位置 0左上 1右上 2左下 3右下 / Corner", "cfg_ledger_corner", LabState.HudCorner, 0, 3, true);
+                _fCorner.postValueChangeEvent += v => { LabState.HudCorner = Mathf.Clamp(v, 0, 3); };
+                var btnOpenCsv = new ButtonField(pageLedger, "打开账本文件 / Open CSV", "cfg_ledger_open");
+                btnOpenCsv.onClick += () => {
                     string f = StyleLedger.OpenFolder();
                     try { System.Diagnostics.Process.Start("explorer.exe", "/select,\"" + f + "\""); } catch (Exception ex) { CoinIdolIgnorePlugin.Log?.LogWarning("[ledger] 打开文件失败: " + ex.Message); }
                 };
-                var lclr = new ButtonField(pageLedger, "清空本次显示 / Clear", "cfg_ledger_clear");
-                lclr.onClick += StyleLedger.ClearRecent;
+                var btnClear = new ButtonField(pageLedger, "清空本次显示 / Clear", "cfg_ledger_clear");
+                btnClear.onClick += StyleLedger.ClearRecent;
                 _ledgerStatus = new ConfigHeader(pageLedger, StyleLedger.LastLine, 14);
 
                 PluginConfig.API.ConfigPanel pageStats = new PluginConfig.API.ConfigPanel(page, "训练统计 / Training Stats", "page_stats");
                 new ConfigHeader(pageStats, "命中、弱点命中率、滑窗 DPS、连段击杀耗时；全部只读，不改伤害 / Read-only combat counters", 18);
-                var ssuo = new BoolField(pageStats, "显示统计 / Show stats", "cfg_stats_on", LabState.StatsOn);
-                ssuo.postValueChangeEvent += v => { LabState.StatsOn = v; };
-                var swin = new IntField(pageStats, "DPS 窗口 1–10 秒 / DPS window", "cfg_stats_win", LabState.DpsWindow, 1, 10, true);
-                swin.postValueChangeEvent += v => { LabState.DpsWindow = Mathf.Clamp(v, 1, 10); };
-                var srst = new ButtonField(pageStats, "重置统计 / Reset counters", "cfg_stats_reset");
-                srst.onClick += () => { TrainingStats.Reset(); StyleLedger.ClearRecent(); };
+                _fStatsOn = new BoolField(pageStats, "显示统计 / Show stats", "cfg_stats_on", LabState.StatsOn);
+                _fStatsOn.postValueChangeEvent += v => { LabState.StatsOn = v; };
+                _fDpsWin = new IntField(pageStats, "DPS 窗口 1–10 秒 / DPS window", "cfg_stats_win", LabState.DpsWindow, 1, 10, true);
+                _fDpsWin.postValueChangeEvent += v => { LabState.DpsWindow = Mathf.Clamp(v, 1, 10); };
+                var btnResetStats = new ButtonField(pageStats, "重置统计 / Reset counters", "cfg_stats_reset");
+                btnResetStats.onClick += () => { TrainingStats.Reset(); StyleLedger.ClearRecent(); };
                 _statsStatus = new ConfigHeader(pageStats, TrainingStats.StatusLine(), 14);
 
                 PluginConfig.API.ConfigPanel pageMech = new PluginConfig.API.ConfigPanel(page, "机制开关 / Mechanics", "page_mech");
                 new ConfigHeader(pageMech, "本地角色状态：冲刺、硬伤、拳击、移速、跳高。不改伤害。进 CyberGrind 全部自动失效 / Player-state tweaks only; all force-off in CyberGrind", 18);
-                var mdash = new BoolField(pageMech, "无限冲刺 / Infinite dash", "cfg_mech_dash", LabState.Dash);
-                mdash.postValueChangeEvent += v => { LabState.Dash = v; };
-                var mdn = new IntField(pageMech, "冲刺体力 100–300 / Dash stamina", "cfg_mech_dash_n", LabState.DashStamina, 100, 300, true);
-                mdn.postValueChangeEvent += v => { LabState.DashStamina = Mathf.Clamp(v, 100, 300); };
-                var mhp = new BoolField(pageMech, "清除硬伤 / Clear hard damage", "cfg_mech_noantihp", LabState.NoAntiHp);
-                mhp.postValueChangeEvent += v => { LabState.NoAntiHp = v; };
-                var mpunch = new BoolField(pageMech, "拳击体力无限 / Infinite punch stamina", "cfg_mech_punch", LabState.Punch);
-                mpunch.postValueChangeEvent += v => { LabState.Punch = v; };
-                var mspd = new IntField(pageMech, "移速倍率 % / Walk speed", "cfg_mech_speed", LabState.SpeedPct, 100, 200, true);
-                mspd.postValueChangeEvent += v => { LabState.SpeedPct = Mathf.Clamp(v, 100, 200); };
-                var mjmp = new IntField(pageMech, "跳高倍率 % / Jump power", "cfg_mech_jump", LabState.JumpPct, 100, 200, true);
-                mjmp.postValueChangeEvent += v => { LabState.JumpPct = Mathf.Clamp(v, 100, 200); };
-                var mrst = new ButtonField(pageMech, "全部关闭 / All off", "cfg_mech_alloff");
-                mrst.onClick += MechanicsTweaks.AllOff;
+                _fDash = new BoolField(pageMech, "无限冲刺 / Infinite dash", "cfg_mech_dash", LabState.Dash);
+                _fDash.postValueChangeEvent += v => { LabState.Dash = v; };
+                _fDashStamina = new IntField(pageMech, "冲刺体力 100–300 / Dash stamina", "cfg_mech_dash_n", LabState.DashStamina, 100, 300, true);
+                _fDashStamina.postValueChangeEvent += v => { LabState.DashStamina = Mathf.Clamp(v, 100, 300); };
+                _fAntiHp = new BoolField(pageMech, "清除硬伤 / Clear hard damage", "cfg_mech_noantihp", LabState.NoAntiHp);
+                _fAntiHp.postValueChangeEvent += v => { LabState.NoAntiHp = v; };
+                _fPunch = new BoolField(pageMech, "拳击体力无限 / Infinite punch stamina", "cfg_mech_punch", LabState.Punch);
+                _fPunch.postValueChangeEvent += v => { LabState.Punch = v; };
+                _fSpeed = new IntField(pageMech, "移速倍率 % / Walk speed", "cfg_mech_speed", LabState.SpeedPct, 100, 200, true);
+                _fSpeed.postValueChangeEvent += v => { LabState.SpeedPct = Mathf.Clamp(v, 100, 200); };
+                _fJump = new IntField(pageMech, "跳高倍率 % / Jump power", "cfg_mech_jump", LabState.JumpPct, 100, 200, true);
+                _fJump.postValueChangeEvent += v => { LabState.JumpPct = Mathf.Clamp(v, 100, 200); };
+                var btnAllOff = new ButtonField(pageMech, "全部关闭 / All off", "cfg_mech_alloff");
+                btnAllOff.onClick += MechanicsTweaks.AllOff;
                 _mechStatus = new ConfigHeader(pageMech, MechanicsTweaks.StatusLine(), 14);
 
                 PluginConfig.API.ConfigPanel pagePrac = new PluginConfig.API.ConfigPanel(page, "练习工具 / Practice", "page_practice");
                 new ConfigHeader(pagePrac, "一键重开与输入缓冲：只调用游戏自己的重开流程，只补被丢弃的那一次按键，不改伤害与判定 / Restart shortcuts and input buffering", 18);
-                var pk1 = new KeyCodeField(pagePrac, "重开本关 键 / Restart level", "cfg_prac_key_level", LabState.KeyRestartLevel);
-                pk1.postValueChangeEvent += v => { LabState.KeyRestartLevel = v; };
-                var pk2 = new KeyCodeField(pagePrac, "回最近存档点 键 / Restart checkpoint", "cfg_prac_key_cp", LabState.KeyRestartCP);
-                pk2.postValueChangeEvent += v => { LabState.KeyRestartCP = v; };
-                var pbuf = new IntField(pagePrac, "跳跃缓冲 0–300 ms（0=关）/ Jump buffer", "cfg_prac_jump_ms", LabState.JumpBufferMs, 0, 300, true);
-                pbuf.postValueChangeEvent += v => { LabState.JumpBufferMs = Mathf.Clamp(v, 0, 300); };
-                var pdash = new IntField(pagePrac, "冲刺缓冲 0–300 ms（0=关）/ Dash buffer", "cfg_prac_dash_ms", LabState.DashBufferMs, 0, 300, true);
-                pdash.postValueChangeEvent += v => { LabState.DashBufferMs = Mathf.Clamp(v, 0, 300); };
-                var pgrind = new BoolField(pagePrac, "允许在 CyberGrind 重开 / Allow in CyberGrind", "cfg_prac_grind", LabState.RestartInGrind);
-                pgrind.postValueChangeEvent += v => { LabState.RestartInGrind = v; };
-                var pr1 = new ButtonField(pagePrac, "立即回存档点 / Restart checkpoint now", "cfg_prac_btn_cp");
-                pr1.onClick += PracticeTools.RestartCheckpoint;
-                var pr2 = new ButtonField(pagePrac, "立即重开本关 / Restart level now", "cfg_prac_btn_level");
-                pr2.onClick += PracticeTools.RestartLevel;
+                _keyRestartLv = new KeyCodeField(pagePrac, "重开本关 键 / Restart level", "cfg_prac_key_level", LabState.KeyRestartLevel);
+                _keyRestartLv.postValueChangeEvent += v => { LabState.KeyRestartLevel = v; };
+                _keyRestartCp = new KeyCodeField(pagePrac, "回最近存档点 键 / Restart checkpoint", "cfg_prac_key_cp", LabState.KeyRestartCP);
+                _keyRestartCp.postValueChangeEvent += v => { LabState.KeyRestartCP = v; };
+                _fJumpBuf = new IntField(pagePrac, "跳跃缓冲 0–300 ms（0=关）/ Jump buffer", "cfg_prac_jump_ms", LabState.JumpBufferMs, 0, 300, true);
+                _fJumpBuf.postValueChangeEvent += v => { LabState.JumpBufferMs = Mathf.Clamp(v, 0, 300); };
+                _fDashBuf = new IntField(pagePrac, "冲刺缓冲 0–300 ms（0=关）/ Dash buffer", "cfg_prac_dash_ms", LabState.DashBufferMs, 0, 300, true);
+                _fDashBuf.postValueChangeEvent += v => { LabState.DashBufferMs = Mathf.Clamp(v, 0, 300); };
+                _fRestartInGrind = new BoolField(pagePrac, "允许在 CyberGrind 重开 / Allow in CyberGrind", "cfg_prac_grind", LabState.RestartInGrind);
+                _fRestartInGrind.postValueChangeEvent += v => { LabState.RestartInGrind = v; };
+                var btnRestartCp = new ButtonField(pagePrac, "立即回存档点 / Restart checkpoint now", "cfg_prac_btn_cp");
+                btnRestartCp.onClick += PracticeTools.RestartCheckpoint;
+                var btnRestartLevel = new ButtonField(pagePrac, "立即重开本关 / Restart level now", "cfg_prac_btn_level");
+                btnRestartLevel.onClick += PracticeTools.RestartLevel;
                 _pracStatus = new ConfigHeader(pagePrac, PracticeTools.LastLine, 14);
 
                 new ConfigHeader(page, "⚠ 请勿用于刷排行榜 / Do not use this for leaderboards", 20);
                 new ConfigHeader(page, "本插件修改了战斗机制（锯片环绕切割、气锤过载、硬币与偶像、反弹规则、机制开关、练习工具），用这些功能打出来的成绩和原版不可比。官方排行榜是全体玩家的公共空间，请不要用本插件去刷；练习、验证思路请把下面的「自愿不排名」打开 / This plugin changes combat mechanics (sawblade orbit grind, jackhammer overheat, coins & idols, parry rules, mechanics toggles, practice tools), so anything you record with it is not comparable to vanilla. The official leaderboards are shared by everyone — please do not farm them with this plugin. For practice and verification, turn on the opt-out below.", 13);
-                var noLb = new BoolField(page, "自愿不排名 / Opt out of leaderboards", "cfg_no_leaderboard", LabState.NoLeaderboard);
-                noLb.postValueChangeEvent += v => { LabState.NoLeaderboard = v; };
-                _fNoLeaderboard = noLb;
+                _fNoLeaderboard = new BoolField(page, "自愿不排名 / Opt out of leaderboards", "cfg_no_leaderboard", LabState.NoLeaderboard);
+                _fNoLeaderboard.postValueChangeEvent += v => { LabState.NoLeaderboard = v; };
                 new ConfigHeader(page, "开启后游戏自己的上传闸门（CanSubmitScores）恒为 false，关卡成绩与 CyberGrind 成绩都不再上传，本地结算面板照常显示；关掉即回到原版行为 / With this on CanSubmitScores is forced false, so neither level nor CyberGrind scores are uploaded; the local result screen still works. Turn it off to restore vanilla behaviour.", 12);
                 new ConfigHeader(page, "版本 / Version 1.13.2    常用功能在最上面的「实战功能」页 / gameplay entries live in the first page", 14);
 
@@ -398,22 +389,6 @@ namespace Cyraro.Ultrakill.CoinIdolIgnore
                 _btnDeleteAll = new ButtonField(page, "清空全部 / Clear all", "cfg_demo_btn_deleteall");
                 _btnDeleteAll.onClick += DeleteAllDemos;
 
-                _fLedgerLog = lled;
-                _fHudOn = lhud;
-                _fCorner = lcor;
-                _fStatsOn = ssuo;
-                _fDpsWin = swin;
-                _fDash = mdash;
-                _fDashN = mdn;
-                _fAntiHp = mhp;
-                _fPunch = mpunch;
-                _fSpeed = mspd;
-                _fJump = mjmp;
-                _fJumpBuf = pbuf;
-                _fDashBuf = pdash;
-                _fGrind = pgrind;
-                _keyRestartLv = pk1;
-                _keyRestartCp = pk2;
                 new ConfigHeader(page, "面板/统计热键 / Panel & stats keys", 16);
                 _keyHud = new KeyCodeField(page, "开关屏幕面板 / Toggle panel", "cfg_lab_key_hud", LabState.KeyHud);
                 _keyHud.postValueChangeEvent += v => { LabState.KeyHud = v; };
@@ -528,8 +503,7 @@ namespace Cyraro.Ultrakill.CoinIdolIgnore
             {
                 var fi = AccessTools.Field(typeof(PluginConfigurator), "config");
                 if (fi == null) { return; }
-                var raw = fi.GetValue(cfg);
-                var dict = raw as IDictionary;
+                var dict = fi.GetValue(cfg) as IDictionary;
                 if (dict == null) { return; }
                 ReadBool(dict, "cfg_enabled", v => CoinIdolIgnorePlugin.Enabled = v);
                 ReadBool(dict, "cfg_disable_magnet_sawblade", v => CoinIdolIgnorePlugin.DisableMagnetSawbladePunch = v);

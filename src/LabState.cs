@@ -31,7 +31,7 @@ namespace Cyraro.Ultrakill.CoinIdolIgnore
                 if (_dataDir != null) return _dataDir;
                 try
                 {
-                    _dataDir = Path.Combine(Paths.ConfigPath, "cyraro.ultrakill.coinidolignore");
+                    _dataDir = Path.Combine(Paths.ConfigPath, CoinIdolIgnorePlugin.GUID);
                     if (!Directory.Exists(_dataDir)) Directory.CreateDirectory(_dataDir);
                 }
                 catch (Exception e)
