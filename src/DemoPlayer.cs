@@ -15,7 +15,6 @@ using HarmonyLib;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
 
 namespace Cyraro.Ultrakill.CoinIdolIgnore
 {
@@ -467,7 +466,7 @@ namespace Cyraro.Ultrakill.CoinIdolIgnore
                 if (a.kind == "punch")
                 {
                     if (_punch == null) _punch = Object.FindObjectOfType<Punch>();
-                    target = (object)_punch;
+                    target = _punch;
                     if (target == null)
                     {
                         DemoSettings.Log?.LogWarning(string.Format("[demo] 回放攻击 {0}：未找到拳套实例。", a.weapon));
@@ -500,7 +499,7 @@ namespace Cyraro.Ultrakill.CoinIdolIgnore
                     Type ct = WeaponChargeState.ResolveType(typeName);
                     // The component may sit on the slot object or on one of its children, so both
                     // are searched.
-                    target = (object)go.GetComponent(ct) ?? go.GetComponentInChildren(ct);
+                    target = go.GetComponent(ct) ?? go.GetComponentInChildren(ct);
                     if (target == null)
                     {
                         DemoSettings.Log?.LogWarning(string.Format("[demo] 回放攻击 {0}：组件 {1} 解析失败（{2}）。", a.weapon, typeName, go.name));
@@ -667,24 +666,24 @@ namespace Cyraro.Ultrakill.CoinIdolIgnore
             // only, and a failure anywhere is caught so that Load continues.
             try
             {
-                int p1 = 0;
+                int projCount = 0;
                 string[] projTypes = { "Projectile", "Nail", "Grenade", "Chainsaw", "ShotgunShell" };
-                foreach (string tn in projTypes) p1 += DestroyComponentsOfType(tn);
+                foreach (string tn in projTypes) projCount += DestroyComponentsOfType(tn);
 
-                int b1 = 0;
+                int beamCount = 0;
                 string[] beamTypes = { "RevolverBeam", "BeamgunBeam", "ContinuousBeam", "RevolverBeamParticle" };
-                foreach (string tn in beamTypes) b1 += DestroyComponentsOfType(tn);
+                foreach (string tn in beamTypes) beamCount += DestroyComponentsOfType(tn);
 
                 // 体素贴花与贴花缓冲是单例，直接调用其清理方法。
                 bool clearedStains = InvokeSingletonMethod("StainVoxelManager", "ClearAll");
                 // Its result is not counted in the log, unlike StainVoxelManager's.
                 InvokeSingletonMethod("BloodsplatterManager", "ClearStains");
 
-                int p2 = 0;
+                int decalCount = 0;
                 string[] decalTypes = { "Bloodsplatter", "GoreSplatter", "Bloodstain", "BloodstainParent" };
-                foreach (string tn in decalTypes) p2 += DestroyComponentsOfType(tn);
+                foreach (string tn in decalTypes) decalCount += DestroyComponentsOfType(tn);
                 DemoSettings.Log?.LogInfo(string.Format("[demo] 场景清理：弹丸={0} 光束={1} 贴花/gore={2} 体素清理={3}。",
-                    p1, b1, p2, clearedStains ? "成功" : "未生效"));
+                    projCount, beamCount, decalCount, clearedStains ? "成功" : "未生效"));
             }
             catch (Exception ex)
             {
@@ -878,7 +877,7 @@ namespace Cyraro.Ultrakill.CoinIdolIgnore
                     // The cam field is given either the camera's GameObject or the Camera itself,
                     // depending on the field's declared type.
                     if (camF.FieldType == typeof(GameObject)) camF.SetValue(target, cp.gameObject);
-                    else camF.SetValue(target, (object)cp);
+                    else camF.SetValue(target, cp);
                 }
             }
             if (t.GetField("punch", BindingFlags.Public | BindingFlags.Instance | BindingFlags.NonPublic)
@@ -1152,8 +1151,7 @@ namespace Cyraro.Ultrakill.CoinIdolIgnore
                     // 序列号与记录时不一致（场景中敌人顺序不同、新敌人生成等）则退回到兜底生成。
                     if (e == null || !EnemyTypeMatches(e, snap.type))
                     {
-                        EnemyIdentifier fb = TrySpawnEnemyFallback(snap);
-                        e = fb;
+                        e = TrySpawnEnemyFallback(snap);
                     }
                     if (e == null) continue;
                     // A dead snapshot is skipped after resolution, so the enemy keeps its last

@@ -540,8 +540,7 @@ namespace Cyraro.Ultrakill.CoinIdolIgnore
             try
             {
                 // Any failure gives the name unknown, so the saved file always has a level.
-                Scene s = SceneManager.GetActiveScene();
-                return s.name;
+                return SceneManager.GetActiveScene().name;
             }
             catch { return "unknown"; }
         }

@@ -148,7 +148,7 @@ namespace Cyraro.Ultrakill.CoinIdolIgnore
 
                 var input = TryGetInput();
                 bool jumpPressed   = input != null && input.Jump  != null && input.Jump.WasPerformedThisFrame;
-                bool dashPressedAt = input != null && input.Dodge != null && input.Dodge.WasPerformedThisFrame;
+                bool dashPressed   = input != null && input.Dodge != null && input.Dodge.WasPerformedThisFrame;
 
                 float now = Time.unscaledTime;
                 bool grounded = __instance.gc != null && __instance.gc.onGround;
@@ -156,7 +156,7 @@ namespace Cyraro.Ultrakill.CoinIdolIgnore
                 // 只缓冲“失败后的下一次”跳跃输入。允许引擎这一帧直接读取刚按下的输入。
                 if (jumpPressed && !consumedJump && !grounded) _jumpAt = now;
                 // A dash press is buffered only if no dash succeeded this frame.
-                if (dashPressedAt && !_dashOk) _dashAt = now;
+                if (dashPressed && !_dashOk) _dashAt = now;
 
                 // The setting is clamped to 0–300 ms. For example, 500 becomes 0.3 s and 150
                 // becomes 0.15 s, while 0 drops any pending press.
@@ -310,8 +310,7 @@ namespace Cyraro.Ultrakill.CoinIdolIgnore
                 var cur = t.GetProperty("current", BindingFlags.Public | BindingFlags.Static)?.GetValue(null);
                 if (cur == null) return false;
 
-                var sel = cur.GetType().GetProperty("currentSelectedGameObject")?.GetValue(cur);
-                var go = sel as GameObject;
+                var go = cur.GetType().GetProperty("currentSelectedGameObject")?.GetValue(cur) as GameObject;
                 if (go == null) return false;
 
                 // 用类型名判断，不直接引用 UI 模块。

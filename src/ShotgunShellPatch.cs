@@ -112,13 +112,13 @@ namespace Cyraro.Ultrakill.CoinIdolIgnore
                 FieldInfo instField = gcType.GetField("Instance",
                     BindingFlags.Public | BindingFlags.Static | BindingFlags.FlattenHierarchy);
                 object gc = instProp != null ? instProp.GetValue(null) :
-                    (object)instField != null ? instField.GetValue(null) : null;
+                    instField != null ? instField.GetValue(null) : null;
                 if (gc == null) return false;
 
                 PropertyInfo cwProp = AccessTools.Property(gc.GetType(), "currentWeapon");
                 FieldInfo cwField = AccessTools.Field(gc.GetType(), "currentWeapon");
                 object currentWeapon = cwProp != null ? cwProp.GetValue(gc) :
-                    (object)cwField != null ? cwField.GetValue(gc) : null;
+                    cwField != null ? cwField.GetValue(gc) : null;
                 // This is a reference comparison. It is false when currentWeapon is null or can't
                 // be found.
                 return (object)proj.sourceWeapon == currentWeapon;

@@ -1,6 +1,6 @@
 /*
  * Stand-in for Unity's maths types (UnityEngine.Vector2/3, Quaternion, Mathf, Matrix4x4, Rect,
- * Color, Bounds, Random): plain implementations of the members the plug-in and the other
+ * Color, Bounds): plain implementations of the members the plug-in and the other
  * stand-ins use. Euler angles follow Unity's convention (Z, then X, then Y, in degrees).
  */
 using System;
@@ -154,7 +154,4 @@ namespace UnityEngine
         public Vector3 ClosestPoint(Vector3 p) => new Vector3(
             Mathf.Clamp(p.x, min.x, max.x), Mathf.Clamp(p.y, min.y, max.y), Mathf.Clamp(p.z, min.z, max.z));
     }
-
-    /// <summary>Named by DemoPlayer's `using Random = UnityEngine.Random;`; none of its members is called.</summary>
-    public static class Random { }
 }
