@@ -234,12 +234,12 @@ internal static class SawOrbitGrind
             return;
         }
         if (nail.damage <= 0f) return;
-        var cp = nail.transform.position;
+        var sawPos = nail.transform.position;
         // Uses the host collider point nearest the magnet; with no colliders this equals mpos,
         // faceToNail has zero length and the side test is skipped.
-        var cpN = NearestOnHost(mstate.Cols, mpos);
-        var faceToNail = cpN - mpos; faceToNail.y = 0f;
-        var toNail = cp - mpos; toNail.y = 0f;
+        var hostPoint = NearestOnHost(mstate.Cols, mpos);
+        var faceToNail = hostPoint - mpos; faceToNail.y = 0f;
+        var toNail = sawPos - mpos; toNail.y = 0f;
         // Both vectors are flattened to the horizontal plane; lengths under 0.02 units (0.0004
         // squared) skip the test instead of normalizing a near-zero vector.
         if (faceToNail.sqrMagnitude > 0.0004f && toNail.sqrMagnitude > 0.0004f
@@ -251,12 +251,11 @@ internal static class SawOrbitGrind
         st.Bites++;
         _totalBites++;
         int pct = LabState.SawGrindPct;
-    float basePerDmg = nail.damage;
+        float basePerDmg = nail.damage;
         // Percentage clamped to 10..400: damage 4 at 150% gives 6 per segment, and a setting of 5
         // counts as 10%, giving 0.4.
         float perDmg = pct == 100 ? basePerDmg : basePerDmg * (Mathf.Clamp(pct, 10, 400) / 100f);
 
-        int ticks;
         // Base values are captured only on the first bite (or the first after ResetBites), so the
         // settlement line shows the saw's starting damage and budget.
         if (st.Bites == 1)
@@ -270,15 +269,15 @@ internal static class SawOrbitGrind
                 // is left unchanged.
                 float rounded = Mathf.Ceil(nail.hitAmount);
                 CoinIdolIgnorePlugin.Log?.LogInfo(
-            $"[sawgrind] 过热锯片额度取整：{nail.hitAmount:0.##} → {rounded:0.##} 段，按 {rounded * perDmg:0.##} 点结算。");
+                    $"[sawgrind] 过热锯片额度取整：{nail.hitAmount:0.##} → {rounded:0.##} 段，按 {rounded * perDmg:0.##} 点结算。");
                 nail.hitAmount = rounded;
             }
         }
         // Computed after the rounding above, so the segment count sees the raised budget.
-        ticks = VerdictsOf(nail);
+        int ticks = SegmentsPerBite(nail);
         st.TickDamage = perDmg;
         st.TickHost = host;
-        st.TickPoint = ImpactPoint(cpN, cp, mpos);
+        st.TickPoint = ImpactPoint(hostPoint, sawPos, mpos);
         st.Pending = 0;
         st.Planned = ticks;
         // The first segment always asks BoostZapper to charge; follow-ups do so only when
@@ -385,7 +384,7 @@ internal static class SawOrbitGrind
     }
 
     /// <summary>每次咬合的段数 = clamp(multiHitAmount, 1, 3) 与 floor(hitAmount)（至少 1）取小。</summary>
-    private static int VerdictsOf(Nail nail)
+    private static int SegmentsPerBite(Nail nail)
     {
         // Example: multiHitAmount 5 with hitAmount 2.7 gives min(3, 2) = 2 segments;
         // multiHitAmount 0 counts as 1.
@@ -519,7 +518,7 @@ internal static class SawOrbitGrind
         var cols = Physics.OverlapSphere(pos, SearchRadius, ~0, QueryTriggerInteraction.Ignore);
         if (cols == null || cols.Length == 0) return null;
         EnemyIdentifier best = null;
-        float bd = float.MaxValue;
+        float bestDist = float.MaxValue;
         for (int i = 0; i < cols.Length; i++)
         {
             var c = cols[i];
@@ -532,7 +531,7 @@ internal static class SawOrbitGrind
             // Measures to the collider surface, not the enemy's pivot, so a large enemy touching
             // the magnet can beat one whose centre is closer.
             float d = Vector3.Distance(pos, SafeClosest(c, pos));
-            if (d < bd) { bd = d; best = eid; }
+            if (d < bestDist) { bestDist = d; best = eid; }
         }
         if (best == null) return null;
         st.Host = best;
@@ -558,14 +557,14 @@ internal static class SawOrbitGrind
     {
         if (cols == null || cols.Length == 0) return p;
         Vector3 best = p;
-        float bd = float.MaxValue;
+        float bestDist = float.MaxValue;
         for (int i = 0; i < cols.Length; i++)
         {
             var c = cols[i];
             if (c == null) continue;
             Vector3 cp = SafeClosest(c, p);
             float d = (cp - p).sqrMagnitude;
-            if (d < bd) { bd = d; best = cp; }
+            if (d < bestDist) { bestDist = d; best = cp; }
         }
         return best;
     }
@@ -599,10 +598,10 @@ internal static class SawOrbitGrind
         foreach (var kv in Blades)
             if (now - kv.Value.LastSeen > PruneSec) gone.Add(kv.Key);
         for (int i = 0; i < gone.Count; i++) Blades.Remove(gone[i]);
-        var gm = new List<int>();
+        var goneMagnets = new List<int>();
         foreach (var kv in Magnets)
-            if (now - kv.Value.LastSeen > PruneSec) gm.Add(kv.Key);
-        for (int i = 0; i < gm.Count; i++) Magnets.Remove(gm[i]);
+            if (now - kv.Value.LastSeen > PruneSec) goneMagnets.Add(kv.Key);
+        for (int i = 0; i < goneMagnets.Count; i++) Magnets.Remove(goneMagnets[i]);
     }
 
     /// <summary>清空全部锯片 / 磁铁状态与累计次数。</summary>
