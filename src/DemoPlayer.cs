@@ -871,13 +871,13 @@ namespace Cyraro.Ultrakill.CoinIdolIgnore
             if (t.GetField("cam", BindingFlags.Public | BindingFlags.Instance | BindingFlags.NonPublic)
                 is FieldInfo camF && camF.GetValue(target) == null)
             {
-                Camera cp = Camera.main;
-                if (cp != null)
+                Camera mainCam = Camera.main;
+                if (mainCam != null)
                 {
                     // The cam field is given either the camera's GameObject or the Camera itself,
                     // depending on the field's declared type.
-                    if (camF.FieldType == typeof(GameObject)) camF.SetValue(target, cp.gameObject);
-                    else camF.SetValue(target, cp);
+                    if (camF.FieldType == typeof(GameObject)) camF.SetValue(target, mainCam.gameObject);
+                    else camF.SetValue(target, mainCam);
                 }
             }
             if (t.GetField("punch", BindingFlags.Public | BindingFlags.Instance | BindingFlags.NonPublic)
@@ -1144,8 +1144,8 @@ namespace Cyraro.Ultrakill.CoinIdolIgnore
                     // A fallback spawned for this seq takes priority over the position-sorted
                     // list. Once spawned, it keeps being used even though the list entry also
                     // exists.
-                    if (snap.seq >= 0 && _spawnedBySeq.TryGetValue(snap.seq, out EnemyIdentifier e1) && e1 != null)
-                        e = e1;
+                    if (snap.seq >= 0 && _spawnedBySeq.TryGetValue(snap.seq, out EnemyIdentifier spawned) && spawned != null)
+                        e = spawned;
                     else
                         e = snap.seq >= 0 && snap.seq < _enemies.Count ? _enemies[snap.seq] : null;
                     // 序列号与记录时不一致（场景中敌人顺序不同、新敌人生成等）则退回到兜底生成。
@@ -1189,8 +1189,8 @@ namespace Cyraro.Ultrakill.CoinIdolIgnore
                 {
                     EntSnap snap = frame.coins[i];
                     Coin c;
-                    if (snap.seq >= 0 && _coinsBySeq.TryGetValue(snap.seq, out Coin c1) && c1 != null)
-                        c = c1;
+                    if (snap.seq >= 0 && _coinsBySeq.TryGetValue(snap.seq, out Coin fallbackCoin) && fallbackCoin != null)
+                        c = fallbackCoin;
                     else
                         c = snap.seq >= 0 && snap.seq < _coins.Count ? _coins[snap.seq] : null;
                     if (c == null) c = TrySpawnCoinFallback(snap);
